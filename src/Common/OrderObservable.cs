@@ -30,7 +30,10 @@ namespace EvotorIikoPlugin.Common
             {
                 if (order != null)
                 {
-                    TrySend(order);
+                    if (order is IDeliveryOrder delivery)
+                        TrySend(delivery);
+                    else
+                        TrySend(order);
                 }
                 else
                 {
@@ -78,7 +81,7 @@ namespace EvotorIikoPlugin.Common
         {
             _logger.Info($"Sending {order.Id} as table order");
             var o = new Contracts.Order().AttachLicence();
-            o.Bills.Add(order.ToBill());
+            o.Bills.Add(order is IDeliveryOrder delivery && delivery.TryToBill(out var bill) ? bill : order.ToBill());
             OrderWriter.WriteOrder(order.Id, o);
         }
     }

@@ -14,7 +14,7 @@ namespace EvotorIikoPlugin.Common
 
         internal static void WriteOrder(Guid id, Order order)
         {
-            File.WriteAllText(Path.Combine(BasePath, $"order-{id}.json"), order.ToJson());
+            File.WriteAllText(Path.Combine(BasePath, $"order_{id}.json"), order.ToJson());
         }
     }
 }
