@@ -63,10 +63,7 @@ namespace Resto.Front.Api.Attributes
     {
         public PluginLicenseModuleIdAttribute(int moduleId)
         {
-            ModuleId = moduleId;
         }
-
-        public int ModuleId { get; }
     }
 }
 
