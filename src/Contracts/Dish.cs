@@ -16,7 +16,7 @@ namespace EvotorIikoPlugin.Contracts
         public float ResultSum => Price * Amount;
 
 
-        public float Discount => (float) Math.Round(float.IsInfinity(1 - ResultWDiscount / ResultSum)
+        public float Discount => (float) Math.Round(ResultSum == 0
             ? 1
             : 1 - ResultWDiscount / ResultSum, 4);
 

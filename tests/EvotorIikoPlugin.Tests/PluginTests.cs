@@ -38,7 +38,9 @@ namespace EvotorIikoPlugin.Tests
                 "{\"productId\":\"00000000-0000-0000-0000-000000000002\",\"productName\":\"Borscht\",\"price\":300.0,\"amount\":2.0," +
                 "\"resultSum\":600.0,\"discount\":0.1,\"resultWDiscount\":540.0,\"modifiers\":[" +
                 "{\"productId\":\"00000000-0000-0000-0000-000000000003\",\"productName\":\"Sour cream\",\"price\":60.0,\"amount\":1.0," +
-                "\"resultSum\":60.0,\"discount\":0.0,\"resultWDiscount\":60.0,\"modifiers\":[]}]}," +
+                "\"resultSum\":60.0,\"discount\":0.0,\"resultWDiscount\":60.0,\"modifiers\":[]}," +
+                "{\"productId\":\"00000000-0000-0000-0000-000000000005\",\"productName\":\"No onions\",\"price\":0.0,\"amount\":1.0," +
+                "\"resultSum\":0.0,\"discount\":1.0,\"resultWDiscount\":0.0,\"modifiers\":[]}]}," +
                 "{\"productId\":\"00000000-0000-0000-0000-000000000004\",\"productName\":\"Tea\",\"price\":300.0,\"amount\":1.0," +
                 "\"resultSum\":300.0,\"discount\":0.0,\"resultWDiscount\":300.0,\"modifiers\":[]}]}]}", order.ToJson());
         }
@@ -165,7 +167,10 @@ namespace EvotorIikoPlugin.Tests
             Settings.Default.Reload();
             Settings.Default["IsService"] = isService;
             PluginContext.Notifications.OrderChanged = new Subject<EntityChangedEventArgs<IOrder>>();
-            return new PluginMain();
+            var plugin = new PluginMain();
+            // the pool's first round, before the test writes: on Mono a write that meets a read leaves the file empty
+            Thread.Sleep(100);
+            return plugin;
         }
 
         private static void Push(IOrder order)
@@ -189,7 +194,8 @@ namespace EvotorIikoPlugin.Tests
                     Amount = 2, Price = 300, ResultSum = 540,
                     AssignedModifiers = new List<IOrderModifierItem>
                     {
-                        new OrderModifierItem { Product = new Product { Id = new Guid("00000000-0000-0000-0000-000000000003"), Name = "Sour cream" }, Amount = 1, ResultSum = 60 }
+                        new OrderModifierItem { Product = new Product { Id = new Guid("00000000-0000-0000-0000-000000000003"), Name = "Sour cream" }, Amount = 1, ResultSum = 60 },
+                        new OrderModifierItem { Product = new Product { Id = new Guid("00000000-0000-0000-0000-000000000005"), Name = "No onions" }, Amount = 1, ResultSum = 0 }
                     }
                 },
                 new OrderProductItem { Product = new Product { Id = new Guid("00000000-0000-0000-0000-000000000004"), Name = "Tea" }, Amount = 1, Price = 300, ResultSum = 300 },
