@@ -17,20 +17,17 @@ namespace EvotorIikoPlugin.Common.Extensions
         {
             Logger.InfoFormat("Fetched iiko order: {0}", order.Number);
             var items = order.Items.Where(x => x.Deleted is false);
-            var enumerable = order.Payments;
-            
-            var paymentSum = Convert.ToSingle(enumerable.Sum(x => x.Sum));
-            var paymentDiscount = Convert.ToSingle(order.ResultSum != decimal.Zero 
+            var paymentSum = Convert.ToSingle(order.Payments.Sum(x => x.Sum));
+            var paymentDiscount = order.ResultSum != decimal.Zero 
                 ? paymentSum / (float)order.ResultSum 
-                : 1F);
-            var resultSum = Convert.ToSingle(paymentSum);
+                : 1F;
             var bill = new Bill
             {
                 Id = order.Id,
                 Number = order.Number,
                 Waiter = order.Waiter?.Name,
                 Time = order.OpenTime,
-                FullSum = resultSum
+                FullSum = paymentSum
             };
 
             // add products and modifier products
@@ -107,8 +104,7 @@ namespace EvotorIikoPlugin.Common.Extensions
                 {
                     ContractResolver = new Newtonsoft.Json.Serialization.CamelCasePropertyNamesContractResolver()
                 };
-                var serializeObject = JsonConvert.SerializeObject(order, serializerSettings);
-                return serializeObject;
+                return JsonConvert.SerializeObject(order, serializerSettings);
             }
             catch (Exception e) { Logger.Error("Unexepted exception:", e); }
             return null;
