@@ -2,11 +2,12 @@ using System;
 using EvotorIikoPlugin.Common.Extensions;
 using EvotorIikoPlugin.Properties;
 using Resto.Front.Api;
+using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
 
 namespace EvotorIikoPlugin.Common
 {
-    internal class OrderObservable : IObserver<Resto.Front.Api.Data.Common.EntityChangedEventArgs<Resto.Front.Api.Data.Orders.IOrder>>
+    internal class OrderObservable : IObserver<EntityChangedEventArgs<IOrder>>
     {
         private readonly ILog _logger = PluginContext.Log;
 
@@ -20,7 +21,7 @@ namespace EvotorIikoPlugin.Common
             _logger.Error("OrderObservable error received:", error);
         }
 
-        public void OnNext(Resto.Front.Api.Data.Common.EntityChangedEventArgs<Resto.Front.Api.Data.Orders.IOrder> @event)
+        public void OnNext(EntityChangedEventArgs<IOrder> @event)
         {
             _logger.InfoFormat("Table order changed, id {0}, entity status {1}, order state: {2}",
                 @event.Entity.Id, @event.EventType, @event.Entity.Status);

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using EvotorIikoPlugin.Properties;
 using Resto.Front.Api;
@@ -15,13 +16,13 @@ namespace EvotorIikoPlugin.Common
             if (order == null)
                 return false;
 
-            var collection = new System.Collections.Generic.List<bool>();
+            var validations = new List<bool>();
 
             if (Settings.OrderStates.Count > 0)
             {
                 var valid = Settings.OrderStates.Contains(order.Status.ToString());
                 Logger.InfoFormat("Order state validation: {0}, current: {1}", valid, order.Status);
-                collection.Add(valid);
+                validations.Add(valid);
             }
 
 
@@ -29,11 +30,11 @@ namespace EvotorIikoPlugin.Common
             {
                 var valid = order.Payments.Any(x=>Settings.Payments.Contains(x.Type.Name));
                 Logger.InfoFormat("Order payments validation: {0}, current: {1}", valid, string.Concat(order.Payments.Select(x=>x.Type.Name)));
-                collection.Add(valid);
+                validations.Add(valid);
             }
 
-            Logger.InfoFormat("Order {0}/{1}, validation state: {2}", order.Number, order.Id, string.Join(",", collection));
-            return collection.All(x => x);
+            Logger.InfoFormat("Order {0}/{1}, validation state: {2}", order.Number, order.Id, string.Join(",", validations));
+            return validations.All(x => x);
         }
     }
 }
