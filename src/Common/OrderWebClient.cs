@@ -32,7 +32,7 @@ namespace EvotorIikoPlugin.Common
 
                 _logger.Info("Begin init File Watcher");
 
-                var watcher = new FileSystemWatcher(Path.Combine(_path))
+                var watcher = new FileSystemWatcher(_path)
                 {
                     Filter = @"order_*.json"
                 };
@@ -43,8 +43,7 @@ namespace EvotorIikoPlugin.Common
                 _logger.InfoFormat(@"File Watcher inited on folder {0}", watcher.Path);
                 _active = true;
                 _poolData = new Dictionary<string, DateTime>();
-                var t = new Thread(Pool);
-                t.Start();
+                new Thread(Pool).Start();
             }
             catch (ThreadStartException ex) { _logger.Error("can1t start thread", ex); }
             catch (Exception e) { _logger.Error("Can`t init File Watcher", e); }
